@@ -7,5 +7,5 @@ public sealed record KeyAction(
     ushort Raw,
     string Title,
     string Shortcut,
-    bool   IsTransparent,
-    bool   IsEmpty);
+    bool   IsTransparent = false,
+    bool   IsEmpty = false);
