@@ -18,7 +18,8 @@ internal static class TestEnvironment
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        // GetFolderPath gives "" for a folder that does not exist, so it is made first.
+        Directory.CreateDirectory(Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
     }
