@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using MacropadHud.Core;
+using Path = System.IO.Path;
 
 namespace MacropadHud.App;
 

@@ -240,7 +240,7 @@ public sealed class KeyRemapDialog : Window
     {
         EditingTargetKind.Key => $"Layer {t.Layer} — Key (Row {t.RowOrIndex}, Col {t.ColOrSlot})",
         EditingTargetKind.Encoder => $"Layer {t.Layer} — Encoder {t.RowOrIndex} ({(t.IsCw ? "Clockwise ↻" : "Counter-Clockwise ↺")})",
-        EditingTargetKind.TapDanceSlot => $"Tap Dance TD({t.RowOrIndex}) — Slot {(t.ColOrSlot switch { 0 => "1× Tap", 1 => "Hold", 2 => "2× Tap", _ => "Tap+Hold" })}",
+        EditingTargetKind.TapDance => $"Tap Dance TD({t.RowOrIndex}) — Slot {(t.ColOrSlot switch { 0 => "1× Tap", 1 => "Hold", 2 => "2× Tap", _ => "Tap+Hold" })}",
         _ => "Remap"
     };
 

@@ -196,7 +196,7 @@ public sealed class PadStore : IDisposable
 
     public async Task ShareCustomPresetAsync(DevicePreset preset)
     {
-        var safetyErrors = PresetLibrary.ValidatePresetSafety(preset);
+        var safetyErrors = PresetLibrary.ValidatePresetSafety(preset, isVialLegacyMouse: false);
         if (safetyErrors.Count > 0)
         {
             ShowToast("Blocked by safety check: " + safetyErrors[0], true);
@@ -533,9 +533,9 @@ public sealed class PadStore : IDisposable
 
     private bool MatchTapDance(DeviceModel dev, int layer, ushort kc, ushort qmk)
     {
-        // Codes with high byte 0x57 carry a tap-dance index in the low byte, for example 0x5703 is
-        // index 3. An index outside TapDances is no match.
-        if ((kc & 0xFF00) != 0x5700) return false;
+        // Codes with high byte 0x56 carry a tap-dance index in the low byte, for example 0x5603 is
+        // index 3, as KeycodeCatalog writes TD(n). An index outside TapDances is no match.
+        if ((kc & 0xFF00) != 0x5600) return false;
         var index = kc & 0xFF;
         if (index < 0 || index >= dev.TapDances.Count) return false;
         var td = dev.TapDances[index];
@@ -703,7 +703,7 @@ public sealed class PadStore : IDisposable
         // for 500 ms. A cancelled delay still runs the continuation, hence the IsCanceled check.
         _ = Task.Delay(40, wctsNew.Token).ContinueWith(t =>
         {
-            if (!t.IsCanceled) RawHidProtocol.WriteRgb(_backend, ep, next, persist: false);
+            if (!t.IsCanceled) RawHidProtocol.WriteRgb(_backend, ep, next, save: false);
         }, TaskScheduler.Default);
 
         if (_rgbSaveCts.TryGetValue(deviceId, out var scts)) scts.Cancel();
@@ -711,7 +711,7 @@ public sealed class PadStore : IDisposable
         _rgbSaveCts[deviceId] = sctsNew;
         _ = Task.Delay(500, sctsNew.Token).ContinueWith(t =>
         {
-            if (!t.IsCanceled) RawHidProtocol.WriteRgb(_backend, ep, next, persist: true);
+            if (!t.IsCanceled) RawHidProtocol.WriteRgb(_backend, ep, next, save: true);
         }, TaskScheduler.Default);
     }
 

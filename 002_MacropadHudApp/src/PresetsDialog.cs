@@ -452,7 +452,7 @@ public sealed class PresetsDialog : Window
         {
             // Setting DialogResult requires the dialog to have been opened with ShowDialog;
             // otherwise WPF throws InvalidOperationException. The true result reaches that caller.
-            _store.ApplyPreset(preset, _dev.Id, enableVideoMode: false);
+            _store.ApplyPreset(preset, _dev.Id, enterEditMode: false);
             DialogResult = true;
             Close();
         };

@@ -26,7 +26,7 @@ public static class Program
         app.Startup += (_, _) =>
         {
             store = new PadStore(app.Dispatcher);
-            flyout = new HudFlyoutWindow(store, onExit: () => app.Shutdown());
+            flyout = new HudFlyoutWindow(store, onQuit: () => app.Shutdown());
             tray = new TrayManager(store,
                 onToggleFlyout: () => flyout!.ToggleFlyout(),
                 onQuit: () => app.Shutdown());
