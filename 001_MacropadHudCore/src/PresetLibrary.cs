@@ -20,7 +20,7 @@ public static class PresetLibrary
     // Community preset server.
     // GET  /api/presets          -> { "community": [ ...presets ] }
     // POST /api/presets          -> publish
-    public const string CommunityBaseUrl = "https://keyatlas.example";
+    public static string CommunityBaseUrl => Environment.GetEnvironmentVariable("MACROPAD_HUD_COMMUNITY_URL") ?? "https://keyatlas.example";
 
     private static readonly JsonSerializerOptions PrettyOptions = new() { WriteIndented = true };
 
