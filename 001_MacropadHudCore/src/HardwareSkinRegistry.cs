@@ -57,9 +57,11 @@ public static class HardwareSkinRegistry
     /// The skin listing the device's id; else "knobx1" for a single-knob pad; else null, which
     /// callers treat as "generic".
     /// </summary>
-    public static string? ResolveSkinId(DeviceModel device)
+    public static string? ResolveSkinId(DeviceModel device) => ResolveSkinId(device, LoadManifests());
+
+    private static string? ResolveSkinId(DeviceModel device, List<HardwareSkinManifest> manifests)
     {
-        var listed = LoadManifests().FirstOrDefault(m =>
+        var listed = manifests.FirstOrDefault(m =>
             m.DeviceIds.Any(id => id.Equals(device.Id, StringComparison.OrdinalIgnoreCase)));
         if (listed is not null) return listed.Id;
         return device.IsSingleKnob ? "knobx1" : null;
@@ -67,8 +69,9 @@ public static class HardwareSkinRegistry
 
     public static HardwareSkinManifest GetManifest(DeviceModel device)
     {
-        var id = ResolveSkinId(device) ?? "generic";
+        // The skins folder is read once for both the lookup and the manifest.
         var manifests = LoadManifests();
+        var id = ResolveSkinId(device, manifests) ?? "generic";
         return manifests.FirstOrDefault(m => m.Id.Equals(id, StringComparison.OrdinalIgnoreCase))
                ?? manifests.First(m => m.Id == "generic");
     }
