@@ -168,7 +168,8 @@ public static class RawHidProtocol
         {
             tapDanceCount = tdMax[0];
             // Only the first 16 entries are read, but TapDanceCount keeps the count the device
-            // reported.
+            // reported. Reading stops at the first entry that fails, so each entry read keeps its
+            // index as its device slot when written back.
             for (int i = 0; i < Math.Min(tapDanceCount, 16); i++)
             {
                 byte[]? got = s.Send([0xFE, 0x0D, 0x01, (byte)i], 250);
@@ -185,6 +186,7 @@ public static class RawHidProtocol
                         TappingTerm = (ushort)(got[9] | (got[10] << 8))
                     });
                 }
+                else break;
             }
         }
 

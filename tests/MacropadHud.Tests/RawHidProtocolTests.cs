@@ -172,6 +172,32 @@ public class RawHidProtocolTests
         Assert.Equal([0x0004, 0x0005, 0x0006, 0x0104, 175], pad.TapDances[1]);
     }
 
+    /// <summary>Passes requests on to a pad, but answers the read of one tap dance with a failure status.</summary>
+    private sealed class TapDanceReadFails(SimulatedPad pad, byte index) : IRawHidBackend, IRawHidSession
+    {
+        public IRawHidSession? OpenSession(RawHidEndpointInfo endpoint) => this;
+
+        public byte[]? Send(byte[] request, int timeoutMs) =>
+            request is [0xFE, 0x0D, 0x01, var i] && i == index ? [0xFF] : pad.OpenSession(Endpoint)!.Send(request, timeoutMs);
+
+        public void Dispose()
+        {
+        }
+    }
+
+    [Fact]
+    public void A_tap_dance_that_fails_to_read_leaves_the_other_slots_as_they_were()
+    {
+        var pad = VialPad();
+        var dev = RawHidProtocol.ProbeAndLoad(new TapDanceReadFails(pad, 0), Endpoint)!;
+
+        var (ok, _, error) = RawHidProtocol.ApplyDeviceMappings(pad, dev, Endpoint);
+
+        Assert.True(ok, error);
+        Assert.Equal([0x0029, 0x5221, 0x0000, 0x0000, 200], pad.TapDances[0]);
+        Assert.Equal([0x0004, 0x0005, 0x0006, 0x0007, 175], pad.TapDances[1]);
+    }
+
     [Fact]
     public void Via_writes_skip_protected_cells_and_stop_at_the_first_failure_with_the_count_done()
     {
