@@ -232,7 +232,8 @@ public sealed partial class WinHidInputWatcher : NativeWindow, IDisposable
 
         var capturedUsage = hidUsage.Value;
         // The 15 ms wait lets modifiers that arrive just after the key be included. The
-        // continuation runs on the thread pool, so DeviceKeycodeReceived fires off the UI thread.
+        // continuation runs on this window's UI thread, the only thread that touches the modifier
+        // maps.
         System.Threading.Tasks.Task.Delay(15, cts.Token).ContinueWith(t =>
         {
             if (t.IsCanceled) return;
@@ -245,7 +246,7 @@ public sealed partial class WinHidInputWatcher : NativeWindow, IDisposable
             // with usage 0x06 gives 0x0306.
             ushort packedKeycode = (ushort)((mods << 8) | capturedUsage);
             DeviceKeycodeReceived?.Invoke(devId, packedKeycode);
-        }, System.Threading.Tasks.TaskScheduler.Default);
+        }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     private void HandleConsumerReport(string devId, byte[] raw)
@@ -310,7 +311,7 @@ public sealed partial class WinHidInputWatcher : NativeWindow, IDisposable
         }
     }
 
-    [GeneratedRegex(@"VID_([0-9A-Fa-f]{4})&PID_([0-9A-Fa-f]{4})", RegexOptions.Compiled)]
+    [GeneratedRegex(@"VID_([0-9A-Fa-f]{4})&PID_([0-9A-Fa-f]{4})", RegexOptions.Compiled | RegexOptions.IgnoreCase)]
     private static partial Regex VidPidRegex();
 
     /// <summary>
