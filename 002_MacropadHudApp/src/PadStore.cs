@@ -58,8 +58,7 @@ public sealed class PadStore : IDisposable
         // FocusMap and AvailablePresets.
         ReloadConfigs();
 
-        // Watcher events arrive off the UI thread and are marshalled to the dispatcher before
-        // touching state.
+        // Watcher events are marshalled to the dispatcher before touching state.
         _watcher.DeviceKeycodeReceived += (devId, qmk) => _dispatcher.BeginInvoke(() => HandleLiveKeycode(devId, qmk));
         _watcher.ToggleHudHotkeyPressed += () => _dispatcher.BeginInvoke(() => ToggleHudRequested?.Invoke());
 
@@ -451,6 +450,9 @@ public sealed class PadStore : IDisposable
         // with stale endpoints or selection.
         _dispatcher.BeginInvoke(() =>
         {
+            // An edit staged while this refresh ran is missing from loaded, so a new refresh, which
+            // carries it over, takes this one's place.
+            if (prevById.Values.Any(p => p.Dirty && !loaded.Any(d => d.Id == p.Id && d.Dirty))) { RefreshAll(); return; }
             _endpointsById.Clear();
             foreach (var kvp in epMap) _endpointsById[kvp.Key] = kvp.Value;
             Devices = loaded;
@@ -768,7 +770,12 @@ public sealed class PadStore : IDisposable
                     }
                 }
             }
-            catch { /* ignore malformed config */ }
+            catch
+            {
+                // A config that cannot be read is left as it is rather than overwritten.
+                ShowToast("Could not read Focus config", true);
+                return;
+            }
         }
         hotkeys.Add(new Dictionary<string, object>
         {
