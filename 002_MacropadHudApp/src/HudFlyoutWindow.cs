@@ -62,7 +62,7 @@ public sealed class HudFlyoutWindow : Window
             int dark = 1;
             NativeMethods.DwmSetWindowAttribute(handle, 20, ref dark, sizeof(int));
             int backdrop = 2;
-            NativeMethods.DwmSetWindowAttribute(handle, 33, ref backdrop, sizeof(int));
+            NativeMethods.DwmSetWindowAttribute(handle, 38, ref backdrop, sizeof(int));
         };
 
         // DragMove is only allowed while pinned. A single click is required so a double-click

@@ -80,7 +80,7 @@ public sealed class TrayManager : IDisposable
         var text = badge.Length > 3 ? badge[..2] : badge;
         using var font = new Font("Segoe UI", text.Length <= 2 ? 10.5f : 8.5f, FontStyle.Bold, GraphicsUnit.Pixel);
         using var textBrush = new SolidBrush(Color.White);
-        var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         g.DrawString(text, font, textBrush, new RectangleF(0, 0, 32, 32), format);
 
         // GetHicon creates an unmanaged icon handle that Icon.FromHandle does not own. The clone
