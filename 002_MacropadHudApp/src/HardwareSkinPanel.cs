@@ -37,7 +37,7 @@ public static class HardwareSkinPanel
             foreach (var c in manifest.Colorways)
             {
                 var id = c.Id;
-                var pill = Pill(c.Name, c.Id == colorwayId);
+                var pill = HudFlyoutWindow.MakePillButton(c.Name, c.Id == colorwayId);
                 pill.Click += (_, _) => store.SetSelectedColorway(dev.Id, id);
                 pills.Children.Add(pill);
             }
@@ -171,19 +171,6 @@ public static class HardwareSkinPanel
         cell.Cursor = Cursors.Hand;
         cell.MouseLeftButtonUp += (_, _) => action();
     }
-
-    private static Button Pill(string text, bool active) => new()
-    {
-        Content = text,
-        Margin = new Thickness(4, 0, 0, 0),
-        Padding = new Thickness(8, 3, 8, 3),
-        FontSize = 10.5,
-        Cursor = Cursors.Hand,
-        Background = new SolidColorBrush(active ? HudGreen : Color.FromArgb(0x18, 0xFF, 0xFF, 0xFF)),
-        Foreground = active ? new SolidColorBrush(Color.FromRgb(0x08, 0x12, 0x0C)) : Brushes.White,
-        BorderBrush = new SolidColorBrush(active ? HudGreenBright : Color.FromArgb(0x26, 0xFF, 0xFF, 0xFF)),
-        BorderThickness = new Thickness(1),
-    };
 
     private static Color Parse(string hex) => (Color)ColorConverter.ConvertFromString(hex);
 }

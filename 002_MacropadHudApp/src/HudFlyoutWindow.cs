@@ -775,7 +775,7 @@ public sealed class HudFlyoutWindow : Window
     /// The 4 px left margin spaces pills placed side by side. The active state uses the green fill
     /// with dark text.
     /// </summary>
-    private static Button MakePillButton(string text, bool active, string? toolTip = null)
+    internal static Button MakePillButton(string text, bool active, string? toolTip = null)
     {
         // Pill-style dark button; active state uses the accent colours.
         var btn = new Button
