@@ -146,16 +146,16 @@ public static class KeycodeCatalog
                 var when = item.TryGetProperty("when", out var whenEl) ? whenEl.GetString() ?? "" : "";
                 // Keys are stored lowercase to match the lowercase strings DecodeBase builds; the
                 // comparer also ignores case.
-                var sortable = key.ToLowerInvariant();
+                var lowerKey = key.ToLowerInvariant();
                 // The first binding for a key is kept unless a later one applies outside the
                 // terminal. A later binding overwrites when its "when" neither mentions
                 // terminalFocus nor equals "previewFocus", or when it contains "!terminalFocus".
                 // So "mod+j" bound first under "terminalFocus" and then with no "when" shows the
                 // second title; the reverse order keeps the first.
-                if (!map.ContainsKey(sortable) ||
+                if (!map.ContainsKey(lowerKey) ||
                     ((!when.Contains("terminalFocus") && when != "previewFocus") ||
                      when.Contains("!terminalFocus")))
-                    map[sortable] = title;
+                    map[lowerKey] = title;
             }
         }
         catch
@@ -175,9 +175,9 @@ public static class KeycodeCatalog
         if (!File.Exists(FocusConfigPath)) return map;
 
         // This reverses BasicNames, mapping each label to its HID usage.
-        var baseFromSimpleWin = new Dictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
+        var basicFromName = new Dictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
         foreach (var (basic, name) in BasicNames)
-            baseFromSimpleWin[name] = basic;
+            basicFromName[name] = basic;
 
         try
         {
@@ -194,7 +194,7 @@ public static class KeycodeCatalog
                 if (string.IsNullOrWhiteSpace(rawKey) || string.IsNullOrWhiteSpace(app)) continue;
                 // Keys must be spelled as BasicNames labels (case-insensitive), such as "F5",
                 // "Enter" or "←"; anything else is skipped.
-                if (!baseFromSimpleWin.TryGetValue(rawKey, out var basic)) continue;
+                if (!basicFromName.TryGetValue(rawKey, out var basic)) continue;
 
                 byte mods = 0;
                 if (h.TryGetProperty("mods", out var mEl) && mEl.ValueKind == JsonValueKind.Array)
@@ -398,7 +398,7 @@ public static class KeycodeCatalog
                 // Every head produced here is accepted by ParseExpression's modifier table, which
                 // keeps the output round-trippable. For example, 0x0113 formats as LCTL(KC_P) and
                 // parses back to 0x0113. Keep both tables in step.
-                var result = modByte switch
+                return modByte switch
                 {
                     0x0 => baseTok,
                     0x1 => $"LCTL({baseTok})",
@@ -418,7 +418,6 @@ public static class KeycodeCatalog
                     0xF => $"HYPR({baseTok})",
                     _ => $"0x{code:X4}",
                 };
-                return result;
             }
         }
 
@@ -626,8 +625,8 @@ public static class KeycodeCatalog
                     0x3F => "f6",
                     _ => baseName.ToLowerInvariant(),
                 });
-                var simpleWin = string.Join("+", keys);
-                if (workspaceMap.TryGetValue(simpleWin, out var workspaceName))
+                var bindingKey = string.Join("+", keys);
+                if (workspaceMap.TryGetValue(bindingKey, out var workspaceName))
                     return new KeyAction(code, workspaceName, mods);
             }
 

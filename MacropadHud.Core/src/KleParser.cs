@@ -42,11 +42,11 @@ public static class KleParser
                 bool isEncoderRole = lines.Skip(1).Any(ln => ln.Trim() == "e");
                 if (isEncoderRole)
                 {
-                    var mp = label.Split(',');
-                    if (mp.Length == 2 &&
-                        int.TryParse(mp[0].Trim(), out int erow))
+                    var parts = label.Split(',');
+                    if (parts.Length == 2 &&
+                        int.TryParse(parts[0].Trim(), out int encoderId))
                     {
-                        encoderIds.Add(erow);
+                        encoderIds.Add(encoderId);
                     }
                     cursorX += w;
                     w = 1;

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace MacropadHud.Core;
 
 public sealed record PhysicalKey(

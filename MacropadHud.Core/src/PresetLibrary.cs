@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
 namespace MacropadHud.Core;
@@ -190,19 +191,19 @@ public static class PresetLibrary
 
     private sealed class CommunityListResponse
     {
-        [System.Text.Json.Serialization.JsonPropertyName("community")]
+        [JsonPropertyName("community")]
         public List<DevicePreset> Community { get; set; } = new();
     }
 
     private sealed class CommunityPublishResponse
     {
-        [System.Text.Json.Serialization.JsonPropertyName("ok")]
+        [JsonPropertyName("ok")]
         public bool Ok { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("shareUrl")]
+        [JsonPropertyName("shareUrl")]
         public string? ShareUrl { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("errors")]
+        [JsonPropertyName("errors")]
         public List<string>? Errors { get; set; }
     }
 
@@ -598,8 +599,8 @@ public static class PresetLibrary
 
         for (var layer = 0; layer < dev.LayerCount; layer++)
         {
-            var name0 = dev.InferredLayerName(layer, focusMap);
-            layerNames.Add(name0);
+            var layerName = dev.InferredLayerName(layer, focusMap);
+            layerNames.Add(layerName);
 
             var keys = new List<List<string>>();
             var keyLabels = new List<List<string>>();
@@ -654,7 +655,7 @@ public static class PresetLibrary
             layers.Add(new PresetLayer
             {
                 Index = layer,
-                Name = name0,
+                Name = layerName,
                 Os = layerOs,
                 Keys = keys,
                 KeyLabels = keyLabels,

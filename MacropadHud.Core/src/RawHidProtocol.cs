@@ -43,15 +43,15 @@ public static class RawHidProtocol
         }
 
         // Vial probe: 0xFE 0x00
-        byte[]? vProb = session.Send([0xFE, 0x00], 250);
-        if (vProb != null && vProb.Length >= 12)
+        byte[]? vialProbe = session.Send([0xFE, 0x00], 250);
+        if (vialProbe != null && vialProbe.Length >= 12)
         {
             // Vial probe fields are little-endian, unlike the big-endian VIA version. Bytes 0..3
             // hold the version and bytes 4..11 the uid.
-            uint vialVersion = (uint)(vProb[0] | (vProb[1] << 8) | (vProb[2] << 16) | (vProb[3] << 24));
+            uint vialVersion = (uint)(vialProbe[0] | (vialProbe[1] << 8) | (vialProbe[2] << 16) | (vialProbe[3] << 24));
             ulong uid = 0;
             for (int i = 0; i < 8; i++)
-                uid |= ((ulong)vProb[4 + i]) << (i * 8);
+                uid |= ((ulong)vialProbe[4 + i]) << (i * 8);
 
             // A zero uid or a version above 6 is not treated as Vial. A null from LoadVialDevice
             // also falls through to the VIA loader on the same session.
@@ -99,13 +99,13 @@ public static class RawHidProtocol
         int rows = rowsEl.GetInt32();
         int cols = colsEl.GetInt32();
         var physKeys = new List<PhysicalKey>();
-        var enabled = new List<int>();
+        var encoderIds = new List<int>();
 
         if (root.TryGetProperty("layouts", out var layoutsEl) && layoutsEl.TryGetProperty("keymap", out var keymapEl))
         {
             var parsedKeys = KleParser.Parse(keymapEl);
-            physKeys = parsedKeys.Item1;
-            enabled = parsedKeys.Item2;
+            physKeys = parsedKeys.Keys;
+            encoderIds = parsedKeys.EncoderIndices;
         }
 
         var activeKeys = physKeys.Where(k => !k.Decal).ToList();
@@ -134,15 +134,15 @@ public static class RawHidProtocol
         }
 
         // Encoders map
-        int encCount = enabled.Count;
-        // Encoder slots are indexed by position in enabled, not by encoder id. The id eid goes
+        int encCount = encoderIds.Count;
+        // Encoder slots are indexed by position in encoderIds, not by encoder id. The id eid goes
         // only into the request, so writes must send enc.Id, not the slot index.
         var encoderMap = Alloc3D(layerCount, encCount, 2);
         for (int ly = 0; ly < layerCount; ly++)
         {
             for (int ei = 0; ei < encCount; ei++)
             {
-                int eid = enabled[ei];
+                int eid = encoderIds[ei];
                 byte[]? resp = s.Send([0xFE, 0x03, (byte)ly, (byte)eid], 250);
                 if (resp != null && resp.Length >= 4)
                 {
@@ -152,7 +152,7 @@ public static class RawHidProtocol
             }
         }
 
-        var encoders = enabled.Select(eid =>
+        var encoders = encoderIds.Select(eid =>
         {
             // The knob's click is bound to a key only when there is exactly one encoder and
             // exactly one key.
