@@ -394,14 +394,12 @@ public sealed class HudFlyoutWindow : Window
             (1, "HOLD", td.OnHold)
         };
 
-        foreach (var s in slots)
+        foreach (var (slot, name, _) in slots)
         {
-            int r = s.slot;
-            string name = s.name;
-            var decoded = _store.DecodeTapDance(dev, dev.ActiveLayer, activeTd, r);
+            var decoded = _store.DecodeTapDance(dev, dev.ActiveLayer, activeTd, slot);
             // This string must match the format the store uses when setting FlashTarget, or the
             // cell never highlights.
-            bool isFlashing = dev.FlashTarget == $"td-{activeTd}-{r}";
+            bool isFlashing = dev.FlashTarget == $"td-{activeTd}-{slot}";
 
             var cellBorder = new Border
             {
@@ -441,10 +439,9 @@ public sealed class HudFlyoutWindow : Window
             // which recreates the cells with or without it.
             if (_store.EditMode)
             {
-                int capturedSlot = r;
                 cellBorder.MouseLeftButtonUp += (_, _) =>
                 {
-                    OpenRemapDialog(dev, new EditingTarget(EditingTargetKind.TapDance, dev.Id, dev.ActiveLayer, activeTd, capturedSlot, false));
+                    OpenRemapDialog(dev, new EditingTarget(EditingTargetKind.TapDance, dev.Id, dev.ActiveLayer, activeTd, slot, false));
                 };
             }
 
@@ -511,10 +508,8 @@ public sealed class HudFlyoutWindow : Window
                 BorderThickness = new Thickness(1)
             };
 
-            byte h = swatch.Hue;
-            byte s = swatch.Sat;
             // While lighting is off, picking a colour sends effect 1 instead of the stored effect.
-            swatchBtn.Click += (_, _) => _store.UpdateRgb(dev.Id, effect: (byte)(dev.Rgb.IsOn ? dev.Rgb.Effect : 1), hue: h, sat: s);
+            swatchBtn.Click += (_, _) => _store.UpdateRgb(dev.Id, effect: (byte)(dev.Rgb.IsOn ? dev.Rgb.Effect : 1), hue: swatch.Hue, sat: swatch.Sat);
             swatchStack.Children.Add(swatchBtn);
         }
 
@@ -778,7 +773,7 @@ public sealed class HudFlyoutWindow : Window
     internal static Button MakePillButton(string text, bool active, string? toolTip = null)
     {
         // Pill-style dark button; active state uses the accent colours.
-        var btn = new Button
+        return new Button
         {
             Content = text,
             ToolTip = toolTip,
@@ -792,7 +787,5 @@ public sealed class HudFlyoutWindow : Window
             BorderBrush = new SolidColorBrush(active ? HardwareSkinPanel.HudGreenBright : Color.FromArgb(0x26, 0xFF, 0xFF, 0xFF)),
             BorderThickness = new Thickness(1)
         };
-
-        return btn;
     }
 }

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
-using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Linq;
 using MacropadHud.Core;
@@ -134,12 +133,12 @@ public sealed class KeyRemapDialog : Window
         {
             Margin = new Thickness(0, 0, 8, 0),
             DisplayMemberPath = "Name",
-            ItemsSource = KeycodeCatalog.PickerBasicKeys.Select(k => new { Code = k.Item1, Name = k.Item2 }).ToList()
+            ItemsSource = KeycodeCatalog.PickerBasicKeys.Select(k => new { Code = k.Basic, Name = k.Label }).ToList()
         };
 
         // Only the low byte of the current code is matched. If no picker key matches, the first
         // entry is selected, so a valid item is always shown.
-        var matchIdx = Array.FindIndex(KeycodeCatalog.PickerBasicKeys, k => k.Item1 == (byte)(curCode & 0x00FF));
+        var matchIdx = Array.FindIndex(KeycodeCatalog.PickerBasicKeys, k => k.Basic == (byte)(curCode & 0x00FF));
         keyCombo.SelectedIndex = matchIdx >= 0 ? matchIdx : 0;
         applyBuilder.Click += (s, e) =>
         {
@@ -148,7 +147,7 @@ public sealed class KeyRemapDialog : Window
             if (keyCombo.SelectedIndex < 0) return;
             // Indexing the catalog array by the combo index relies on ItemsSource being a
             // projection of the same array in the same order.
-            byte keyByte = KeycodeCatalog.PickerBasicKeys[keyCombo.SelectedIndex].Item1;
+            byte keyByte = KeycodeCatalog.PickerBasicKeys[keyCombo.SelectedIndex].Basic;
             ushort val = 0;
             if (cbCtrl.IsChecked == true) val |= 0x0100;
             if (cbShift.IsChecked == true) val |= 0x0200;
@@ -156,7 +155,7 @@ public sealed class KeyRemapDialog : Window
             if (cbWin.IsChecked == true) val |= 0x0800;
             // The key byte fills the low 8 bits under the modifier bits. For example, Ctrl and
             // Shift with key byte 0x0D give 0x030D.
-            val |= (ushort)keyByte;
+            val |= keyByte;
             store.StageKeycode(target, val, GetCustomLabel());
             DialogResult = true;
         };
@@ -191,12 +190,10 @@ public sealed class KeyRemapDialog : Window
                 BorderBrush = new SolidColorBrush(Color.FromArgb(45, 255, 255, 255)),
                 Cursor = System.Windows.Input.Cursors.Hand
             };
-            var captured = preset.Code;
-            var capturedTitle = preset.Title;
             btn.Click += (s, e) =>
             {
                 // When the label box is blank, the preset's title becomes the keycap label.
-                store.StageKeycode(target, captured, GetCustomLabel(capturedTitle));
+                store.StageKeycode(target, preset.Code, GetCustomLabel(preset.Title));
                 DialogResult = true;
             };
             presetsWrap.Children.Add(btn);

@@ -286,7 +286,7 @@ public sealed class PadStore : IDisposable
         var path = BackupCodec.FindLatestAutoBackup(dev);
         if (path == null) { ShowToast("No auto-backup found yet for " + dev.DisplayName, true); return false; }
         // Restores into the model only. Flashing is a separate Apply.
-        var (ok, message) = BackupCodec.RestoreIntoDevice(System.IO.File.ReadAllText(path), dev);
+        var (ok, message) = BackupCodec.RestoreIntoDevice(File.ReadAllText(path), dev);
         ShowToast(ok ? $"Restored {Path.GetFileName(path)} — click Apply to flash" : message, !ok);
         return ok;
     }

@@ -57,12 +57,12 @@ public sealed class PresetsDialog : Window
         Background = new SolidColorBrush(Color.FromRgb(16, 19, 25));
         Foreground = Brushes.White;
         // The window handle exists only from SourceInitialized on, so the dark title bar is
-        // requested here. The last argument, 4, is the byte size of the int passed by ref.
+        // requested here.
         SourceInitialized += (_, _) =>
         {
             var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             int useDarkMode = 1;
-            NativeMethods.DwmSetWindowAttribute(hwnd, 20, ref useDarkMode, 4);
+            NativeMethods.DwmSetWindowAttribute(hwnd, 20, ref useDarkMode, sizeof(int));
         };
 
         // Reload user presets
@@ -283,10 +283,9 @@ public sealed class PresetsDialog : Window
                 btn.BorderBrush = new SolidColorBrush(Color.FromRgb(251, 191, 36));
             }
 
-            var captured = id;
             btn.Click += async (_, _) =>
             {
-                _activeTab = captured;
+                _activeTab = id;
                 // This is the only place the warning panel is toggled. It starts collapsed because
                 // _activeTab starts as "official".
                 _communityWarningPanel.Visibility = _activeTab == "community" ? Visibility.Visible : Visibility.Collapsed;
@@ -336,10 +335,9 @@ public sealed class PresetsDialog : Window
         {
             var selected = _osFilter == id;
             var btn = MakeBtn(label, accent: selected);
-            var captured = id;
             btn.Click += (_, _) =>
             {
-                _osFilter = captured;
+                _osFilter = id;
                 RebuildOsFilterBar();
                 RebuildList();
             };

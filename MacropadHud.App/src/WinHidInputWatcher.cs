@@ -199,7 +199,7 @@ public sealed partial class WinHidInputWatcher : NativeWindow, IDisposable
         // Key releases are never reported, except to update modifier state above.
         if (!isDown) return;
 
-        ushort? lightingCode = vkey switch
+        ushort? mediaCode = vkey switch
         {
             NativeMethods.VK_VOLUME_MUTE => 0xA8,
             NativeMethods.VK_VOLUME_UP   => 0xA9,
@@ -211,9 +211,9 @@ public sealed partial class WinHidInputWatcher : NativeWindow, IDisposable
         };
 
         // Media keys are emitted at once, with no modifier byte and no delay.
-        if (lightingCode.HasValue)
+        if (mediaCode.HasValue)
         {
-            DeviceKeycodeReceived?.Invoke(devId, lightingCode.Value);
+            DeviceKeycodeReceived?.Invoke(devId, mediaCode.Value);
             return;
         }
 
@@ -255,7 +255,7 @@ public sealed partial class WinHidInputWatcher : NativeWindow, IDisposable
         // carries it in bytes 0–1. For example, {0x01, 0xE9, 0x00} gives 0x00E9, which maps to
         // 0xA9, the same code as the VK volume-up path.
         ushort code = raw.Length >= 3 ? (ushort)(raw[1] | (raw[2] << 8)) : (ushort)(raw[0] | (raw[1] << 8));
-        ushort? lightingCode = code switch
+        ushort? mediaCode = code switch
         {
             0xE2 => 0xA8,
             0xE9 => 0xA9,
@@ -265,7 +265,7 @@ public sealed partial class WinHidInputWatcher : NativeWindow, IDisposable
             0xCD => 0xAE,
             _ => null
         };
-        if (lightingCode.HasValue) DeviceKeycodeReceived?.Invoke(devId, lightingCode.Value);
+        if (mediaCode.HasValue) DeviceKeycodeReceived?.Invoke(devId, mediaCode.Value);
     }
 
     private static byte SystemModBits()
