@@ -320,12 +320,12 @@ public static class RawHidProtocol
             const int probeEnc = 6;
             for (int id = 0; id < probeEnc; id++)
             {
-                byte[]? cw = s.Send([0x14, 0x00, (byte)id, 0x00], 250);
-                byte[]? ccw = s.Send([0x14, 0x00, (byte)id, 0x01], 250);
-                if (cw == null || ccw == null || cw.Length < 6 || ccw.Length < 6 || cw[0] != 0x14 || ccw[0] != 0x14)
+                byte[]? ccw = s.Send([0x14, 0x00, (byte)id, 0x00], 250);
+                byte[]? cw = s.Send([0x14, 0x00, (byte)id, 0x01], 250);
+                if (ccw == null || cw == null || ccw.Length < 6 || cw.Length < 6 || ccw[0] != 0x14 || cw[0] != 0x14)
                     break;
-                ushort a = (ushort)((cw[4] << 8) | cw[5]);
-                ushort b = (ushort)((ccw[4] << 8) | ccw[5]);
+                ushort a = (ushort)((ccw[4] << 8) | ccw[5]);
+                ushort b = (ushort)((cw[4] << 8) | cw[5]);
                 if (a != 0 || b != 0) encoderCount = id + 1;
             }
         }
@@ -334,12 +334,12 @@ public static class RawHidProtocol
         for (int ly = 0; ly < layerCount; ly++)
             for (int eid = 0; eid < encoderCount; eid++)
             {
-                byte[]? cw = s.Send([0x14, (byte)ly, (byte)eid, 0x00], 250);
-                byte[]? ccw = s.Send([0x14, (byte)ly, (byte)eid, 0x01], 250);
-                if (cw != null && ccw != null && cw.Length >= 6 && ccw.Length >= 6)
+                byte[]? ccw = s.Send([0x14, (byte)ly, (byte)eid, 0x00], 250);
+                byte[]? cw = s.Send([0x14, (byte)ly, (byte)eid, 0x01], 250);
+                if (ccw != null && cw != null && ccw.Length >= 6 && cw.Length >= 6)
                 {
-                    encoderMap[ly][eid][0] = (ushort)((cw[4] << 8) | cw[5]);
-                    encoderMap[ly][eid][1] = (ushort)((ccw[4] << 8) | ccw[5]);
+                    encoderMap[ly][eid][0] = (ushort)((ccw[4] << 8) | ccw[5]);
+                    encoderMap[ly][eid][1] = (ushort)((cw[4] << 8) | cw[5]);
                 }
             }
 
@@ -507,21 +507,21 @@ public static class RawHidProtocol
                 var enc = device.Encoders[ei];
                 // The value read with false is sent with direction byte 0x00 and the value read
                 // with true with 0x01.
-                var cw = device.GetEncoderKeycode(layer, ei, false);
-                var ccw = device.GetEncoderKeycode(layer, ei, true);
+                var ccw = device.GetEncoderKeycode(layer, ei, false);
+                var cw = device.GetEncoderKeycode(layer, ei, true);
                 if (device.Proto.IsVial)
                 {
                     // Only a null reply counts as failure here. The VIA branch also requires the
                     // 0x15 echo.
-                    var r1 = s.Send([0xFE, 0x04, (byte)layer, (byte)enc.Id, 0x00, (byte)(cw >> 8), (byte)(cw & 0xFF)], 250);
-                    var r2 = s.Send([0xFE, 0x04, (byte)layer, (byte)enc.Id, 0x01, (byte)(ccw >> 8), (byte)(ccw & 0xFF)], 250);
+                    var r1 = s.Send([0xFE, 0x04, (byte)layer, (byte)enc.Id, 0x00, (byte)(ccw >> 8), (byte)(ccw & 0xFF)], 250);
+                    var r2 = s.Send([0xFE, 0x04, (byte)layer, (byte)enc.Id, 0x01, (byte)(cw >> 8), (byte)(cw & 0xFF)], 250);
                     if (r1 == null || r2 == null) return (false, ops, $"Failed writing Vial encoder {enc.Id} on L{layer}");
                     ops += 2;
                 }
                 else
                 {
-                    var r1 = s.Send([0x15, (byte)layer, (byte)enc.Id, 0x00, (byte)(cw >> 8), (byte)(cw & 0xFF)], 250);
-                    var r2 = s.Send([0x15, (byte)layer, (byte)enc.Id, 0x01, (byte)(ccw >> 8), (byte)(ccw & 0xFF)], 250);
+                    var r1 = s.Send([0x15, (byte)layer, (byte)enc.Id, 0x00, (byte)(ccw >> 8), (byte)(ccw & 0xFF)], 250);
+                    var r2 = s.Send([0x15, (byte)layer, (byte)enc.Id, 0x01, (byte)(cw >> 8), (byte)(cw & 0xFF)], 250);
                     if (r1 == null || r2 == null || r1.Length == 0 || r2.Length == 0 || r1[0] != 0x15 || r2[0] != 0x15)
                         return (false, ops, $"Failed writing VIA encoder {enc.Id} on L{layer}");
                     ops += 2;
